@@ -145,7 +145,7 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 			GameObject visual = new GameObject(VisualMarker) { layer = layer };
 			visual.transform.SetParent(existing, false);
 			// Places the model 0.105 below the root along its up axis, expressed in attach space.
-			// The collider center at 137 uses the same offset.
+			// The collider center below uses the same offset.
 			visual.transform.localPosition = existing.InverseTransformPoint(__0.transform.position - __0.transform.up * 0.105f);
 			// Cancels attach's own rotation and scale so the model follows the root. With root
 			// scale 1 and attach scale 2, local scale is 0.5.
@@ -201,7 +201,7 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 			triangles[index] = index;
 		}
 		// Bounds are computed before UploadMeshData(true) drops the CPU copy, so art.Mesh.bounds
-		// stays usable at 137.
+		// stays usable for the collider in ApplyEssenceArt.
 		Mesh mesh = new Mesh { name = skin + " Essence", vertices = vertices, uv = uvs, triangles = triangles }; mesh.RecalculateNormals(); mesh.RecalculateBounds(); mesh.UploadMeshData(true);
 		Shader standard = Shader.Find("Standard");
 		// Prefers Standard. Otherwise it copies the original material, and with neither the throw
@@ -246,7 +246,7 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 			reader.ReadLine();
 			var rows = new List<string[]>(); string line;
 			// Column 0 is the biome and column 1 the prefab. These two are dropped here and
-			// re-added only through the Legendary pool, so Dictionary.Add at 211 does not hit a
+			// re-added only through the Legendary pool, so EssenceByItem.Add below does not hit a
 			// duplicate key.
 			while ((line = reader.ReadLine()) != null) { var columns = line.Split('\t'); if (columns[1] != "Absolcalibur" && columns[1] != "CultivationGuide") rows.Add(columns); }
 			gear = new HashSet<string>(rows.Select(row => row[1]), StringComparer.Ordinal);
