@@ -266,12 +266,12 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 			conversionResult = AccessTools.Field(incinerator, "m_result");
 			upgrader = AccessTools.Field(typeof(CraftingStation), "m_upgrader");
 			MethodInfo resolveOutput = AccessTools.DeclaredMethod(typeof(Inventory), nameof(Inventory.AddItem), new[] { typeof(string), typeof(int), typeof(int), typeof(int), typeof(long), typeof(string), typeof(Vector2i), typeof(bool), typeof(bool), typeof(bool) });
-			MethodInfo craftEssence = AccessTools.DeclaredMethod(typeof(InventoryGui), "DoCrafting", new[] { typeof(Player) });
-			if (attemptCraft == null || conversionResult == null || upgrader == null || craftEssence == null || resolveOutput == null) throw new MissingMemberException("Unique Gear Cycle requires the tested Valheim crafting API.");
+			MethodInfo doCrafting = AccessTools.DeclaredMethod(typeof(InventoryGui), "DoCrafting", new[] { typeof(Player) });
+			if (attemptCraft == null || conversionResult == null || upgrader == null || doCrafting == null || resolveOutput == null) throw new MissingMemberException("Unique Gear Cycle requires the tested Valheim crafting API.");
 			Harmony harmony = new Harmony(Id);
 			// __1 and __2 of this overload are read as stack and quality by both patches.
 			harmony.Patch(resolveOutput, prefix: Patch(nameof(ResolveOutput)), postfix: Patch(nameof(ObserveAddedUpgrade)));
-			harmony.Patch(craftEssence, prefix: Patch(nameof(BeginCraft)), finalizer: Patch(nameof(EndCraft)));
+			harmony.Patch(doCrafting, prefix: Patch(nameof(BeginCraft)), finalizer: Patch(nameof(EndCraft)));
 			harmony.Patch(AccessTools.DeclaredMethod(typeof(InventoryGui), "UpdateRecipeList", new[] { typeof(List<Recipe>) }), prefix: Patch(nameof(FilterRestorationUpgrade)));
 			// Keep the visible cost of the Legendary 4->5 upgrade at 3.
 			harmony.Patch(AccessTools.DeclaredMethod(typeof(Piece.Requirement), nameof(Piece.Requirement.GetAmount), new[] { typeof(int) }), postfix: new HarmonyMethod(typeof(UniqueGearCycle), nameof(ExactLegendaryUpgradeCost)) { priority = Priority.Last });
@@ -424,7 +424,7 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 		{
 			Type gemStones = AccessTools.TypeByName("Jewelcrafting.GemStones");
 			MethodInfo sacrifice = AccessTools.DeclaredMethod(AccessTools.Inner(gemStones, "AddSocketToItem"), "Prefix", new[] { typeof(InventoryGui) });
-			MethodInfo count = AccessTools.DeclaredMethod(gemStones, "CanAddMoreSockets", new[] { typeof(ItemDrop.ItemData) });
+			MethodInfo canAddMoreSockets = AccessTools.DeclaredMethod(gemStones, "CanAddMoreSockets", new[] { typeof(ItemDrop.ItemData) });
 			Type socketable = AccessTools.TypeByName("Jewelcrafting.Socketable");
 			gemcuttersTable = AccessTools.Field(AccessTools.TypeByName("Jewelcrafting.BuildingPiecesSetup"), "gemcuttersTable");
 			// One exact reference identifies the item to break during a real socket operation.
@@ -433,8 +433,8 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 			itemData = AccessTools.DeclaredMethod(AccessTools.TypeByName("ItemDataManager.ItemExtensions"), "Data", new[] { typeof(ItemDrop.ItemData) });
 			getSocketable = itemData?.ReturnType.GetMethods().SingleOrDefault(method => method.Name == "Get" && method.IsGenericMethodDefinition && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(string))?.MakeGenericMethod(socketable);
 			// Caught below. The mod keeps running without socket limits or refunds.
-			if (count == null || sacrifice == null || socketList == null || getSocketable == null || socketRecipeTarget == null || gemcuttersTable == null) throw new MissingMemberException("Jewelcrafting socket API");
-			harmony.Patch(count, postfix: Patch(nameof(LimitSockets)));
+			if (canAddMoreSockets == null || sacrifice == null || socketList == null || getSocketable == null || socketRecipeTarget == null || gemcuttersTable == null) throw new MissingMemberException("Jewelcrafting socket API");
+			harmony.Patch(canAddMoreSockets, postfix: Patch(nameof(LimitSockets)));
 			harmony.Patch(sacrifice, prefix: Patch(nameof(BeforeSocket)), postfix: Patch(nameof(AfterSocket)));
 			Logger.LogInfo("Jewelcrafting socket limits and break refunds enabled.");
 		}
@@ -460,5 +460,5 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 	/// A broken Absolcalibur returns AbsolcaliburExpired. Other gear returns 1 + Spent essence, so
 	/// Spent 3 refunds 4. Anything that does not fit in the inventory drops above the player.
 	/// </summary>
-	static void AfterSocket(ItemDrop.ItemData __state, bool __runOriginal) { Player player = Player.m_localPlayer; if (!__runOriginal || __state == null || player == null || player.GetInventory().ContainsItem(__state)) return; string original = PrefabName(__state), expiredPrefab = original == "Absolcalibur" ? "AbsolcaliburExpired" : EssenceByItem[original]; int amount = original == "Absolcalibur" ? 1 : 1 + Spent(__state); var expired = ObjectDB.instance?.GetItemPrefab(expiredPrefab); if (expired == null) return; Inventory inventory = player.GetInventory(); for (int i = 0; i < amount; i++) if (!inventory.AddItem(expired, 1)) ItemDrop.DropItem(expired.GetComponent<ItemDrop>().m_itemData, 1, player.transform.position + Vector3.up, Quaternion.identity); }
+	static void AfterSocket(ItemDrop.ItemData __state, bool __runOriginal) { Player player = Player.m_localPlayer; if (!__runOriginal || __state == null || player == null || player.GetInventory().ContainsItem(__state)) return; string original = PrefabName(__state), refundPrefab = original == "Absolcalibur" ? "AbsolcaliburExpired" : EssenceByItem[original]; int amount = original == "Absolcalibur" ? 1 : 1 + Spent(__state); var refund = ObjectDB.instance?.GetItemPrefab(refundPrefab); if (refund == null) return; Inventory inventory = player.GetInventory(); for (int i = 0; i < amount; i++) if (!inventory.AddItem(refund, 1)) ItemDrop.DropItem(refund.GetComponent<ItemDrop>().m_itemData, 1, player.transform.position + Vector3.up, Quaternion.identity); }
 }
