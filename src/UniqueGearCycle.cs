@@ -158,7 +158,7 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 			// Reuses a solid BoxCollider on the root or adds one. Every other solid collider is
 			// disabled, and triggers are untouched.
 			BoxCollider placed = solids.OfType<BoxCollider>().FirstOrDefault(box => box.transform == __0.transform) ?? __0.AddComponent<BoxCollider>();
-			foreach (Collider collider in solids) if (collider != (Collider)placed) collider.enabled = false;
+			foreach (Collider collider in solids) if (collider != placed) collider.enabled = false;
 			// The box is 92% of the mesh bounds, so a 0.5 extent becomes 0.46.
 			placed.center = art.Mesh.bounds.center - Vector3.up * 0.105f; placed.size = art.Mesh.bounds.size * 0.92f;
 			// Every triangle owns three vertices, so vertexCount / 3 is the triangle count.
@@ -446,7 +446,7 @@ public sealed class UniqueGearCycle : BaseUnityPlugin
 	/// unaffected. Legendary gear takes 1 gem and the rest 2, so a biome item with 2 gems cannot
 	/// add another.
 	/// </summary>
-	static bool WithinSocketLimit(ItemDrop.ItemData item) { string prefab = PrefabName(item); if (prefab == "AbsolcaliburExpired" || !EssenceByItem.TryGetValue(prefab, out string essence)) return prefab != "AbsolcaliburExpired"; object data = itemData.Invoke(null, new object[] { item }); object socketed = getSocketable.Invoke(data, new object[] { "" }); return (socketed == null ? 0 : ((System.Collections.IList)socketList.GetValue(socketed)).Count) < (essence == "ULC_Essence_Legendary" ? 1 : 2); }
+	static bool WithinSocketLimit(ItemDrop.ItemData item) { string prefab = PrefabName(item); if (prefab == "AbsolcaliburExpired" || !EssenceByItem.TryGetValue(prefab, out string essence)) return prefab != "AbsolcaliburExpired"; object data = itemData.Invoke(null, new object[] { item }); object socketed = getSocketable.Invoke(data, new object[] { "" }); return (socketed == null ? 0 : ((System.Collections.IList)socketList.GetValue(socketed)).Count) < (essence == EssencePrefix + "Legendary" ? 1 : 2); }
 	/// <summary>
 	/// Can only revoke permission, never grant it.
 	/// </summary>
